@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Holds one pipe connection, with its state tracked by fConnected and its handle by hPipe.
@@ -19,6 +20,35 @@ class PipeClient : IDisposable
         {
             this.DestructorCore();
         }
+    }
+
+    /// <summary>
+    /// Returns 1 when the pipe is open, 0 otherwise.
+    /// </summary>
+    public unsafe int connect(string name, uint access)
+    {
+        // Kept for the life of the process, as a name literal would be.
+        if (this.lpszPipename == null)
+        {
+            this.lpszPipename = (char*)Marshal.StringToHGlobalUni(name);
+        }
+        this.type = access;
+        this.hPipe = Module1.CreateFileW(this.lpszPipename, access, 0, null, Module1.OPEN_EXISTING, 0, null);
+        this.fConnected = this.hPipe != (void*)(-1) ? 1 : 0;
+        return this.fConnected;
+    }
+
+    // Returns 0 or less when the pipe is closed or broken.
+    public unsafe int read(MessageGS* m)
+    {
+        uint n = 0;
+        return Module1.ReadFile(hPipe, m, (uint)sizeof(MessageGS), &n, null) ? (int)n : -1;
+    }
+
+    public unsafe int write(sbyte* buffer, uint length)
+    {
+        uint n = 0;
+        return Module1.WriteFile(hPipe, buffer, length, &n, null) ? (int)n : -1;
     }
 
     public int isConnected()

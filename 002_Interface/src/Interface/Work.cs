@@ -56,6 +56,40 @@ namespace Interface
         }
 
         /// <summary>
+        /// Connects both pipes on tC, retrying each second, then runs the read loop on tR.
+        /// </summary>
+        public void start()
+        {
+            pipeRead = new PipeClient();
+            pipeWrite = new PipeClient();
+            tR = new Thread(this.readPipe) { IsBackground = true };
+            tC = new Thread(this.connectPipes) { IsBackground = true };
+            tC.Start();
+        }
+
+        private void connectPipes()
+        {
+            // | rather than ||, so that each round tries both pipes.
+            while ((pipeRead.isConnected() == 0 && pipeRead.connect(@"\\.\pipe\MelbeNorRSA_GW", Module1.GENERIC_READ) == 0)
+                | (pipeWrite.isConnected() == 0 && pipeWrite.connect(@"\\.\pipe\MelbeNorRSA_UI", Module1.GENERIC_WRITE) == 0))
+            {
+                Module1.Sleep((uint)1000);
+            }
+            ui.Invoke(new MethodInvoker(this.enableButtons));
+            tR.Start();
+        }
+
+        private void readPipe()
+        {
+            ReadLoop();
+            // A window already closed has no buttons left to disable.
+            if (!ui.IsDisposed)
+            {
+                ui.Invoke(new MethodInvoker(this.disableButtons));
+            }
+        }
+
+        /// <summary>
         /// Reads from the pipe until the connection drops, and hands each message to the UI thread.
         /// The return value is always -1.
         /// </summary>
@@ -198,6 +232,31 @@ namespace Interface
             }
         }
 
+        public void updateUI()
+        {
+            ui.updateUI();
+        }
+
+        public void setDisconnect()
+        {
+            ui.setDisconnect();
+        }
+
+        public unsafe void sendLogList()
+        {
+            ui.sendLogList(Module1.GetMessageText(m));
+        }
+
+        public unsafe void sendPortList()
+        {
+            ui.sendPortList(Module1.GetMessageText(m));
+        }
+
+        public unsafe void updateQtdPdv()
+        {
+            ui.updateQtdPdv(Module1.GetMessageValue(m));
+        }
+
         public void clearPortList()
         {
             ui.clearPortList();
@@ -223,6 +282,12 @@ namespace Interface
             {
                 this.DestructorCore();
             }
+        }
+
+        private unsafe void DestructorCore()
+        {
+            Module1.delete(m);
+            m = null;
         }
 
         public void Dispose()
