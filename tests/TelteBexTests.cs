@@ -54,12 +54,14 @@ namespace Tests
 
     public class TelteBexTests
     {
-        static string readMessage()
+        // Opens the gateway's pipe before the act, so the message can't be missed.
+        static string readMessage(Action act)
         {
             var message = new byte[24];
             Assert.True(Gateway.until(() => File.Exists(Gateway.GW)));
             using (var pipe = File.OpenRead(Gateway.GW))
             {
+                act();
                 Assert.Equal(24, pipe.Read(message, 0, 24));
             }
             return Encoding.ASCII.GetString(message);
@@ -70,8 +72,8 @@ namespace Tests
         {
             using (var gw = new Gateway())
             {
-                gw.Process.StandardInput.WriteLine("gl 7 9 PDV 3");
-                Assert.Equal("{gl\u0007\u0009\0\0\0PDV 3".PadRight(24, '\0'), readMessage());
+                Assert.Equal("{gl\u0007\u0009\0\0\0PDV 3".PadRight(24, '\0'),
+                    readMessage(() => gw.Process.StandardInput.WriteLine("gl 7 9 PDV 3")));
                 Assert.False(gw.Process.WaitForExit(500));
             }
         }
@@ -94,9 +96,7 @@ namespace Tests
         {
             using (var gw = new Gateway())
             {
-                Assert.True(Gateway.until(() => File.Exists(Gateway.GW)));
-                gw.signal("INT");
-                Assert.StartsWith("{gD", readMessage());
+                Assert.StartsWith("{gD", readMessage(() => gw.signal("INT")));
                 Assert.True(gw.Process.WaitForExit(10000));
                 Assert.Equal(0, gw.Process.ExitCode);
             }
