@@ -71,13 +71,13 @@ namespace SolreVel
                 }
 
                 HandlerRoutine hr = new HandlerRoutine(ConsoleCtrlCheck);
-                GC.KeepAlive(hr);
                 SetConsoleCtrlHandler(hr, true);
 
                 process = new Thread(connect_ssl);
                 process.Start();
                 // Main stays alive until connect_ssl returns.
                 process.Join();
+                GC.KeepAlive(hr);
             }
             catch (Exception e)
             {
@@ -91,6 +91,7 @@ namespace SolreVel
                 EventLog vEvtLog = new EventLog();
                 vEvtLog.Source = "MelbeNorRSA";
                 vEvtLog.WriteEntry(e.Message, EventLogEntryType.Error);
+                vEvtLog.Dispose();
             }
         }
     }

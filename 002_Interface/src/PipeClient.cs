@@ -76,5 +76,7 @@ class PipeClient : IDisposable
 
     private void DestructorCore()
     {
+        if (this.fConnected != 0)
+            this.disconnect();
     }
 }
