@@ -15,7 +15,7 @@ namespace Tests
     {
         public const string GW = "/tmp/MelbeNorRSA_GW", EventLog = "/tmp/MelbeNorRSA_tests";
         public static readonly string Dir = Path.GetFullPath(Path.Combine(
-            AppDomain.CurrentDomain.BaseDirectory, "../../../../001_SolreVel/bin/Debug/net48"));
+            AppDomain.CurrentDomain.BaseDirectory, "../../../../SolreVel/bin/Debug/net48"));
         public readonly Process Process;
 
         public Gateway(string dir = null)
