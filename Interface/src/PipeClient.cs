@@ -33,7 +33,7 @@ class PipeClient : IDisposable
             this.lpszPipename = (char*)Marshal.StringToHGlobalUni(name);
         }
         this.type = access;
-        this.hPipe = Module1.CreateFileW(this.lpszPipename, access, 0, null, Module1.OPEN_EXISTING, 0, null);
+        this.hPipe = Native.CreateFileW(this.lpszPipename, access, 0, null, Native.OPEN_EXISTING, 0, null);
         this.fConnected = this.hPipe != (void*)(-1) ? 1 : 0;
         return this.fConnected;
     }
@@ -42,13 +42,13 @@ class PipeClient : IDisposable
     public unsafe int read(MessageGS* m)
     {
         uint n = 0;
-        return Module1.ReadFile(hPipe, m, (uint)sizeof(MessageGS), &n, null) ? (int)n : -1;
+        return Native.ReadFile(hPipe, m, (uint)sizeof(MessageGS), &n, null) ? (int)n : -1;
     }
 
     public unsafe int write(sbyte* buffer, uint length)
     {
         uint n = 0;
-        return Module1.WriteFile(hPipe, buffer, length, &n, null) ? (int)n : -1;
+        return Native.WriteFile(hPipe, buffer, length, &n, null) ? (int)n : -1;
     }
 
     public int isConnected()
@@ -58,7 +58,7 @@ class PipeClient : IDisposable
 
     public unsafe void disconnect()
     {
-        Module1.CloseHandle(hPipe);
+        Native.CloseHandle(hPipe);
         this.fConnected = 0;
     }
 

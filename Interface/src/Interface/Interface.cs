@@ -54,8 +54,8 @@ namespace Interface
         private unsafe void btnAtualizar_Click(object sender, EventArgs e)
         {
             MessageGS msg;
-            Module1.InitMessage(&msg);
-            Module1.SetMessageStart(&msg, (sbyte)'{');
+            Native.InitMessage(&msg);
+            Native.SetMessageStart(&msg, (sbyte)'{');
             msg.type = (sbyte)'p';
             msg.code = (sbyte)'u';
             work.write((sbyte*)&msg, (uint)sizeof(MessageGS));

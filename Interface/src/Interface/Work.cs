@@ -21,14 +21,14 @@ namespace Interface
             ui = i;
             // The finally frees the 24-byte buffer only if InitMessage throws. On success, m owns
             // the buffer.
-            MessageGS* buffer = (MessageGS*)Module1.@new(24u);
+            MessageGS* buffer = (MessageGS*)Native.@new(24u);
             bool constructed = false;
             MessageGS* created;
             try
             {
                 if (buffer != null)
                 {
-                    created = Module1.InitMessage(buffer);
+                    created = Native.InitMessage(buffer);
                 }
                 else
                 {
@@ -41,7 +41,7 @@ namespace Interface
             {
                 if (!constructed)
                 {
-                    Module1.delete((void*)buffer);
+                    Native.delete((void*)buffer);
                 }
             }
             m = created;
@@ -70,10 +70,10 @@ namespace Interface
         private void connectPipes()
         {
             // | rather than ||, so that each round tries both pipes.
-            while ((pipeRead.isConnected() == 0 && pipeRead.connect(@"\\.\pipe\MelbeNorRSA_GW", Module1.GENERIC_READ) == 0)
-                | (pipeWrite.isConnected() == 0 && pipeWrite.connect(@"\\.\pipe\MelbeNorRSA_UI", Module1.GENERIC_WRITE) == 0))
+            while ((pipeRead.isConnected() == 0 && pipeRead.connect(@"\\.\pipe\MelbeNorRSA_GW", Native.GENERIC_READ) == 0)
+                | (pipeWrite.isConnected() == 0 && pipeWrite.connect(@"\\.\pipe\MelbeNorRSA_UI", Native.GENERIC_WRITE) == 0))
             {
-                Module1.Sleep((uint)1000);
+                Native.Sleep((uint)1000);
             }
             ui.Invoke(new MethodInvoker(this.enableButtons));
             tR.Start();
@@ -101,7 +101,7 @@ namespace Interface
                 {
                     // Clears the shared buffer so fields from the previous message never leak into
                     // this one.
-                    Module1.ResetMessage(m);
+                    Native.ResetMessage(m);
                     // The loop ends on a zero or failed read, or when the state is anything other
                     // than exactly 1.
                     if ((pipeRead.read(m) <= 0) || (pipeRead.isConnected() != 1))
@@ -110,11 +110,11 @@ namespace Interface
                     }
 
                     // This is set before the type and code are read from m.
-                    Module1.SetMessageStart(m, (sbyte)'{');
-                    switch (Module1.GetMessageType(m))
+                    Native.SetMessageStart(m, (sbyte)'{');
+                    switch (Native.GetMessageType(m))
                     {
                         case 'g':
-                            switch (Module1.GetMessageCode(m))
+                            switch (Native.GetMessageCode(m))
                             {
                                 case 'C':
                                     // Invoke blocks until the handler finishes on the UI thread.
@@ -129,7 +129,7 @@ namespace Interface
                                         pipeWrite.disconnect();
                                     if (pipeRead.isConnected() != 0)
                                         pipeRead.disconnect();
-                                    Module1.Sleep((uint)500);
+                                    Native.Sleep((uint)500);
                                     break;
                                 case 'c':
                                     ui.Invoke(new MethodInvoker(this.updateUI));
@@ -151,7 +151,7 @@ namespace Interface
                             }
                             break;
                         case 'p':
-                            switch (Module1.GetMessageCode(m))
+                            switch (Native.GetMessageCode(m))
                             {
                                 case 'c':
                                     ui.Invoke(new MethodInvoker(this.setNCon));
@@ -211,7 +211,7 @@ namespace Interface
         /// </summary>
         public unsafe void setStatus()
         {
-            sbyte retorno = Module1.GetMessageStatus(m);
+            sbyte retorno = Native.GetMessageStatus(m);
             ui.setStatusGW(retorno);
         }
 
@@ -244,17 +244,17 @@ namespace Interface
 
         public unsafe void sendLogList()
         {
-            ui.sendLogList(Module1.GetMessageText(m));
+            ui.sendLogList(Native.GetMessageText(m));
         }
 
         public unsafe void sendPortList()
         {
-            ui.sendPortList(Module1.GetMessageText(m));
+            ui.sendPortList(Native.GetMessageText(m));
         }
 
         public unsafe void updateQtdPdv()
         {
-            ui.updateQtdPdv(Module1.GetMessageValue(m));
+            ui.updateQtdPdv(Native.GetMessageValue(m));
         }
 
         public void clearPortList()
@@ -266,13 +266,13 @@ namespace Interface
         {
             // The value comes from the message currently held in m, so this must run before the
             // next read.
-            uint n = Module1.GetMessageValue(m);
+            uint n = Native.GetMessageValue(m);
             ui.setNConPdv(n);
         }
 
         public unsafe void setNErroCon()
         {
-            uint n = Module1.GetMessageValue(m);
+            uint n = Native.GetMessageValue(m);
             ui.setNErroPdv(n);
         }
 
@@ -286,7 +286,7 @@ namespace Interface
 
         private unsafe void DestructorCore()
         {
-            Module1.delete(m);
+            Native.delete(m);
             m = null;
         }
 

@@ -12,7 +12,7 @@ unsafe struct MessageGS
     public fixed sbyte text[16];
 }
 
-static unsafe class Module1
+static unsafe class Native
 {
     public const uint GENERIC_READ = 0x80000000, GENERIC_WRITE = 0x40000000, OPEN_EXISTING = 3;
 
