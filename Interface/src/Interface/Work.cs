@@ -41,7 +41,7 @@ namespace Interface
             {
                 if (!constructed)
                 {
-                    Native.delete((void*)buffer);
+                    Native.delete(buffer);
                 }
             }
             m = created;
@@ -73,7 +73,7 @@ namespace Interface
             while ((pipeRead.isConnected() == 0 && pipeRead.connect(@"\\.\pipe\MelbeNorRSA_GW", Native.GENERIC_READ) == 0)
                 | (pipeWrite.isConnected() == 0 && pipeWrite.connect(@"\\.\pipe\MelbeNorRSA_UI", Native.GENERIC_WRITE) == 0))
             {
-                Native.Sleep((uint)1000);
+                Native.Sleep(1000);
             }
             ui.Invoke(new MethodInvoker(this.enableButtons));
             tR.Start();
@@ -129,7 +129,7 @@ namespace Interface
                                         pipeWrite.disconnect();
                                     if (pipeRead.isConnected() != 0)
                                         pipeRead.disconnect();
-                                    Native.Sleep((uint)500);
+                                    Native.Sleep(500);
                                     break;
                                 case 'c':
                                     ui.Invoke(new MethodInvoker(this.updateUI));
@@ -211,8 +211,7 @@ namespace Interface
         /// </summary>
         public unsafe void setStatus()
         {
-            sbyte retorno = Native.GetMessageStatus(m);
-            ui.setStatusGW(retorno);
+            ui.setStatusGW(Native.GetMessageStatus(m));
         }
 
         /// <summary>
@@ -266,14 +265,12 @@ namespace Interface
         {
             // The value comes from the message currently held in m, so this must run before the
             // next read.
-            uint n = Native.GetMessageValue(m);
-            ui.setNConPdv(n);
+            ui.setNConPdv(Native.GetMessageValue(m));
         }
 
         public unsafe void setNErroCon()
         {
-            uint n = Native.GetMessageValue(m);
-            ui.setNErroPdv(n);
+            ui.setNErroPdv(Native.GetMessageValue(m));
         }
 
         protected virtual void Dispose(bool disposing)
